@@ -156,11 +156,9 @@ namespace FaceTextureChanger
             finally
             {
                 (sender as Button).IsEnabled = true;
-                MessageBox.Show("캐릭터 이미지 작업을 완료했습니다.\n문서의 검은사막 폴더로 가셔서 이미지를 교체해 주세요.\n\n확인을 누르면 결과가 저장된 폴더가 열립니다.");
-                // The folder is only created once rendering succeeds; if the failure came earlier,
-                // this opens a path that may not exist.
-                Process.Start(folder);
             }
+            MessageBox.Show("캐릭터 이미지 작업을 완료했습니다.\n문서의 검은사막 폴더로 가셔서 이미지를 교체해 주세요.\n\n확인을 누르면 결과가 저장된 폴더가 열립니다.");
+            Process.Start(folder);
         }
 
         private void sdVerticalCount_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
