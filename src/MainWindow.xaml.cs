@@ -123,7 +123,7 @@ namespace FaceTextureChanger
                 // Each output tile is 312x402 pixels, three times the 104x134 on-screen slot.
                 // Rendering the whole background at 2184 x (402 * rows) lets every tile be cut at
                 // exact integer offsets.
-                var cropped = CreateResizedImage(igBackground.Source, 312*7, 402*verticalCount, 0).Clone();
+                var resizedBackground = CreateResizedImage(igBackground.Source, 312*7, 402*verticalCount, 0).Clone();
                 Directory.CreateDirectory(folder);
                 for (int i = 0; i < verticalCount; i++)
                 {
@@ -132,7 +132,7 @@ namespace FaceTextureChanger
                         int index = i * 7 + j;
                         // Tile (i, j) starts at (j * 312, i * 402), the same row-major order as
                         // the on-screen slots, so symbol index and file number line up.
-                        var currentFrame = BitmapFrame.Create(new CroppedBitmap(cropped, new Int32Rect(j * 312, i * 402, 312, 402)));
+                        var currentFrame = BitmapFrame.Create(new CroppedBitmap(resizedBackground, new Int32Rect(j * 312, i * 402, 312, 402)));
                         // The symbol is drawn at its own DIP size from the top-left, not stretched
                         // to the tile; a larger symbol is clipped by the tile's pixel size.
                         if (imgs[index].Source != null) currentFrame = BitmapFrame.Create(OverlapImage(currentFrame, imgs[index].Source));
